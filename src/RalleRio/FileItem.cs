@@ -342,7 +342,7 @@ namespace RalleRio
 
                 this.FileUtils = config.FileUtils;
                 this.vCardVersion = config.vCardVersion;
-                this.vCardFolder = config.Folder;
+                this.vCardFolder = config.VCardFolder;
                 FileFormat = config.FileFormat;
 
                 if (!FileUtils.FolderExists(vCardFolder))

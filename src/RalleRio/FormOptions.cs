@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Drawing;
 using RalleRio.Contact;
+using Label = System.Windows.Forms.Label;
 
 namespace RalleRio
 {

@@ -7,6 +7,7 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
+using RalleRio.UI;
 
 namespace RalleRio
 {
@@ -45,7 +46,7 @@ namespace RalleRio
 			menu.MenuItems.Add(Lang.GetString("About", "&About"), About_Click);
 			menu.MenuItems.Add(Lang.GetString("Exit", "&Exit"), Exit_Click);
 			NotifyIcon.ContextMenu = menu;
-			NotifyIcon.Click += Icon_Click;
+			NotifyIcon.MouseClick += Icon_Click;
 
 			NotifyIcon.Visible = true;
 		}
@@ -124,7 +125,7 @@ namespace RalleRio
 		}
 
 		public static void LeftButton_Click() {
-			if(String.IsNullOrEmpty(Config.UserName) || String.IsNullOrEmpty(Config.Folder)) Options_Click(null, null);
+			if(String.IsNullOrEmpty(Config.UserName) || String.IsNullOrEmpty(Config.VCardFolder)) Options_Click(null, null);
 			else Sync_Click(null, null);
 		}
 
@@ -154,18 +155,18 @@ namespace RalleRio
 		}
 
 		public static void Folder_Click(object sender, EventArgs e) {
-			if(String.IsNullOrEmpty(Config.Folder)) {
+			if(String.IsNullOrEmpty(Config.VCardFolder)) {
 				Options_Click(sender, e);
 				return;
 			}
 
 			// odpri mapo
-			if(!Directory.Exists(Config.Folder)) {
-				ShowError("Contacts folder not found." + Environment.NewLine + Config.Folder);
+			if(!Directory.Exists(Config.VCardFolder)) {
+				ShowError("Contacts folder not found." + Environment.NewLine + Config.VCardFolder);
 				return;
 			}
 			try {
-				Process.Start(Config.Folder);
+				Process.Start(Config.VCardFolder);
 			}
 			catch(Exception ex) {
 				ShowError(ex.Message);

@@ -52,7 +52,7 @@ namespace RalleRio
         internal UserData UserData;
 
         /// <summary>
-        /// Undefined means a fast sync is asked for; any other value asks for a slow sync in that
+        /// fast means a fast sync is asked for; any other value asks for a slow sync in that
         /// direction.
         /// </summary>
         public SyncDirection SyncDirection;
@@ -364,7 +364,7 @@ namespace RalleRio
         /// </summary>
         public void CreateRestDevice()
         {
-            if (SyncDirection == SyncDirection.Undefined)
+            if (SyncDirection == SyncDirection.fast)
             {
                 SyncDirection = Dialogs.ChooseDirection();
             }
@@ -425,7 +425,7 @@ namespace RalleRio
                         DeviceInfo() +
                         "	<sync>\n" +
                         "		<meta>\n" +
-                                (SyncDirection == SyncDirection.Undefined ?
+                                (SyncDirection == SyncDirection.fast ?
                                 "			<fast/>\n" +
                                 "			<anchor>" + LastSyncTime.ToString(REST_DATETIME_FORMAT) + "</anchor>\n"
                                 :
@@ -449,7 +449,7 @@ namespace RalleRio
                     node = SelectSingleNode(xml, "//rs:meta/rs:slow");
                     // The server may force a slow sync even when a fast one was asked for; the
                     // direction then becomes twoway.
-                    if (node != null && SyncDirection == SyncDirection.Undefined)
+                    if (node != null && SyncDirection == SyncDirection.fast)
                     {
                         SyncDirection = SyncDirection.twoway;
                     }

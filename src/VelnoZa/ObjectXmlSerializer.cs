@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
-using SyncML.ModificationAlgorithms.Meta;
 using System.Text;
 using System.Reflection;
 using RalleRio;

@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using RalleRio;
 using RalleRio.Contact;
-using SyncML.ModificationAlgorithms.Meta;
 
 namespace VelnoZa
 {
