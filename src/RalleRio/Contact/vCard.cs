@@ -266,7 +266,8 @@ namespace RalleRio.Contact
         }
 
         /// <summary>
-        /// Struct values go out as one line with their own parameters. Strings and value types go
+        /// Struct values go out as one line with their own parameters, followed by the lines of
+        /// their own attributed properties (Name's NICKNAME and TITLE). Strings and value types go
         /// out as one line, skipped when their text is empty. Any other object is flattened into
         /// its own attributed properties, and attr is then unused.
         /// </summary>
@@ -282,6 +283,7 @@ namespace RalleRio.Contact
                     voType.WritevCardParameters(this);
                 }
                 WriteStructValue(voStruct.vCardValue(this));
+                serializeObjectIntoStream(obj);
             }
             else if (obj is string || Utils.IsValueType(obj.GetType()))
             {
