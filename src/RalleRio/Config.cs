@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using RalleRio.Contact;
 using VelnoZa;

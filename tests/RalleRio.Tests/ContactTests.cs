@@ -64,7 +64,7 @@ namespace RalleRio.Tests
         {
             var c = Load("b.vcf", "BEGIN:VCARD\r\nVERSION:3.0\r\n" +
                 "N:O\\;Brien;Pat;;;\r\n" +
-                "FN:Pat O;Brien\r\n" +
+                "FN:Pat O;\r\n\tBrien\r\n" +
                 "ORG:Acme\\, Inc.;Sales\r\n" +
                 "NOTE:one\\ntwo\\\\three\\, four\r\n" +
                 "TEL;TYPE=CELL,PREF:+1 555\r\n" +
@@ -73,6 +73,7 @@ namespace RalleRio.Tests
                 "PHOTO;ENCODING=b;TYPE=PNG:iVBORw0KGgo=\r\n" +
                 "END:VCARD\r\n");
             Assert.Equal("O;Brien", c.Name.Family);
+            Assert.Equal("Pat O;Brien", c.FormattedName);
             Assert.Equal("Acme, Inc.", c.Org.Name);
             Assert.Equal("one" + Environment.NewLine + "two\\three, four", c.Note);
             Assert.Equal("CELL", c.Phones[0].Type);

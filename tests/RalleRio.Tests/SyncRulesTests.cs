@@ -172,6 +172,23 @@ namespace RalleRio.Tests
         public void RemoteErrorsAndAcks()
         {
             Assert.Equal("no response", Remote.ParseError(new WebException("no response")));
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var answer = System.Threading.Tasks.Task.Run(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                using (var stream = client.GetStream())
+                {
+                    stream.Read(new byte[4096], 0, 4096);
+                    var reply = System.Text.Encoding.ASCII.GetBytes("HTTP/1.0 500 Oops\r\nContent-Type: text/plain\r\nContent-Length: 4\r\n\r\nboom");
+                    stream.Write(reply, 0, reply.Length);
+                }
+            });
+            var plain = Assert.Throws<WebException>(() => WebRequest.Create("http://127.0.0.1:" + port + "/").GetResponse());
+            answer.Wait();
+            listener.Stop();
+            Assert.Equal(plain.Message, Remote.ParseError(plain));
             Assert.Equal("plain", Remote.ParseError(new SyncException("plain")));
 
             var parseAck = typeof(Remote).GetMethod("ParseAck", BindingFlags.NonPublic | BindingFlags.Instance);
