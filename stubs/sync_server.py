@@ -50,7 +50,6 @@ class Device:
         self.uuid = uuid_
         self.username = username
         self.password = password
-        self.linked = False
         self.anchor = None
         self.luids = {}  # contact id -> this device's luid
         self.known = {}  # contact id -> version this device has
@@ -226,7 +225,7 @@ class Handler(BaseHTTPRequestHandler):
         inner = "<user><id>%s</id></user>" % account.id
         device_uuid = text(child(doc, "device"), "uuid")
         for d in account.devices.values():
-            if d.uuid == device_uuid and d.linked:
+            if d.uuid == device_uuid:
                 inner += "<device><username>%s</username><password>%s</password><id>%s</id></device>" % (
                     escape(d.username), escape(d.password), d.id)
         self.xml(inner)
@@ -254,7 +253,6 @@ class Handler(BaseHTTPRequestHandler):
             # A device registered again under the same uuid replaces the old one.
             for old in [d for d in account.devices.values() if d.uuid == device.uuid]:
                 del account.devices[old.id]
-            device.linked = True
             account.devices[device.id] = device
             return self.xml("<device><id>%s</id></device>" % device.id, 201)
         if len(parts) == 6 and self.command == "GET":
@@ -364,8 +362,8 @@ def main(argv=None):
     users = [u.split(":", 1) for u in args.user]
     Handler.state = State(users, args.proxy_user)
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
-    print("sync_server: listening on 127.0.0.1:%d, accounts: %s" % (
-        args.port, ", ".join(u for u, _ in users)), flush=True)
+    print("sync_server: listening on 127.0.0.1:%d, accounts (user name / password): %s" % (
+        args.port, ", ".join("%s / %s" % (u, p) for u, p in users)), flush=True)
     server.serve_forever()
 
 
