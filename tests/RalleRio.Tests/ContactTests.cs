@@ -142,12 +142,13 @@ namespace RalleRio.Tests
                 "<c:GivenName>Ana</c:GivenName><c:Title>Dr.</c:Title></c:Name></c:NameCollection>" +
                 "<c:PhoneNumberCollection><c:PhoneNumber><c:Number>+386 1</c:Number><c:LabelCollection><c:Label>Cellular</c:Label></c:LabelCollection></c:PhoneNumber></c:PhoneNumberCollection>" +
                 "<c:EmailAddressCollection><c:EmailAddress><c:Address>ana@example.org</c:Address><c:LabelCollection><c:Label>Preferred</c:Label><c:Label>Business</c:Label></c:LabelCollection></c:EmailAddress></c:EmailAddressCollection>" +
-                "<c:PhysicalAddressCollection><c:PhysicalAddress><c:Street>Main 1</c:Street><c:Locality>Town</c:Locality><c:AddressLabel>Main 1, Town</c:AddressLabel><c:LabelCollection><c:Label>Personal</c:Label></c:LabelCollection></c:PhysicalAddress></c:PhysicalAddressCollection>" +
+                "<c:PhysicalAddressCollection><c:PhysicalAddress><c:Street>Main 1</c:Street><c:Locality>Town</c:Locality><c:AddressLabel>Main 1, Town</c:AddressLabel><c:LabelCollection><c:Label>Personal</c:Label></c:LabelCollection></c:PhysicalAddress>" +
+                "<c:PhysicalAddress><c:Street>Office Rd</c:Street><c:LabelCollection><c:Label>Business</c:Label></c:LabelCollection></c:PhysicalAddress></c:PhysicalAddressCollection>" +
                 "<c:DateCollection><c:Date><c:Value>1980-05-04T00:00:00Z</c:Value><c:LabelCollection><c:Label>wab:Birthday</c:Label></c:LabelCollection></c:Date>" +
                 "<c:Date><c:Value>2000-05-03T13:00:00</c:Value><c:LabelCollection><c:Label>wab:Anniversary</c:Label></c:LabelCollection></c:Date></c:DateCollection>" +
                 "<c:PersonCollection><c:Person><c:FormattedName>Bor</c:FormattedName><c:LabelCollection><c:Label>wab:Spouse</c:Label></c:LabelCollection></c:Person></c:PersonCollection>" +
                 "<c:PhotoCollection><c:Photo><c:Value c:ContentType=\"image/png\">iVBORw0KGgo=</c:Value></c:Photo></c:PhotoCollection>" +
-                "<c:PositionCollection><c:Position><c:Company>Acme</c:Company><c:Department>Dev</c:Department><c:JobTitle>Boss</c:JobTitle><c:LabelCollection><c:Label>Business</c:Label></c:LabelCollection></c:Position></c:PositionCollection>" +
+                "<c:PositionCollection><c:Position><c:Office>Room 7</c:Office><c:Company>Acme</c:Company><c:Department>Dev</c:Department><c:JobTitle>Boss</c:JobTitle><c:LabelCollection><c:Label>Business</c:Label></c:LabelCollection></c:Position></c:PositionCollection>" +
                 "</c:contact>");
             Assert.Equal("id-1", c.Luid);
             Assert.Equal("Horvat", c.Name.Family);
@@ -163,6 +164,9 @@ namespace RalleRio.Tests
             Assert.Equal("Acme", c.Org.Name);
             Assert.Equal("Boss", c.Name.Title);
             Assert.Equal("note", c.Note);
+            Assert.Equal("Room 7", c.Addresses[1].Extended);
+            Assert.Contains(c.Metadata.Parameters, p => p.Name == "VCARD_X-MS-SPOUSE" && p.Value == "Bor");
+            Assert.Contains(c.Metadata.Parameters, p => p.Name == "VCARD_X-WAB-GENDER" && p.Value == "1");
 
             var vcf = Path.Combine(folder, "w.vcf");
             c.FileName = "w.vcf";
@@ -181,6 +185,14 @@ namespace RalleRio.Tests
             Assert.Equal(c.Org.Name, again.Org.Name);
             Assert.Equal(c.Photo, again.Photo);
             Assert.Equal("id-1", again.Luid);
+            Assert.Equal("Room 7", again.Addresses[1].Extended);
+            Assert.Equal(c.Metadata.Parameters.Select(p => p.Name + p.Value).OrderBy(n => n),
+                         again.Metadata.Parameters.Select(p => p.Name + p.Value).OrderBy(n => n));
+
+            File.WriteAllBytes(Path.Combine(folder, "tile.png"), new byte[] { 0x89, 0x50, 0x4e, 0x47 });
+            var url = Load("u.contact", "<c:contact xmlns:c=\"http://schemas.microsoft.com/Contact\"><c:PhotoCollection><c:Photo>" +
+                "<c:Url>" + Path.Combine(folder, "tile.png") + "</c:Url></c:Photo></c:PhotoCollection></c:contact>");
+            Assert.Equal("iVBORw==", url.Photo);
         }
 
         [Fact]
