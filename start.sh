@@ -8,7 +8,7 @@ cd "$(dirname "$0")"
 if [ -z "$DISPLAY" ]; then
   START_TRAY=1 exec xvfb-run -a -s "-screen 0 1024x768x24" "$0" "$@"
 fi
-dotnet build src/RalleRio/RalleRio.csproj -v q -nologo >/dev/null
+dotnet build src/RalleRio/RalleRio.csproj -v q -nologo
 if [ -n "$START_TRAY" ]; then
   trayer --edge top --align left --widthtype pixel --width 100 --height 24 &
   tray=$!
