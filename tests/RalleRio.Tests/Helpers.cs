@@ -38,17 +38,12 @@ namespace RalleRio.Tests
     {
         public SyncDirection Direction = SyncDirection.twoway;
         public Queue<NoVCardsAction> NoVCardsActions = new Queue<NoVCardsAction>();
-        public Action OnNoVCards;
         public string ProxyUser, ProxyPassword, AskedHeader, SavedHost;
         public int DirectionAsked;
 
         public SyncDirection ChooseDirection() { DirectionAsked++; return Direction; }
 
-        public NoVCardsAction ChooseNoVCardsAction()
-        {
-            if (OnNoVCards != null) OnNoVCards();
-            return NoVCardsActions.Dequeue();
-        }
+        public NoVCardsAction ChooseNoVCardsAction() { return NoVCardsActions.Dequeue(); }
 
         public void AskCredentials(string server, string authHeader, bool https, out string proxyUserName, out string proxyPassword)
         {
