@@ -77,6 +77,7 @@ class Session:
         self.fast = fast
         self.way = way
         self.sent = set()  # contact ids the device sent in this session
+        self.previous = {}  # luid -> contact id, the device's map before this slow sync
         self.created = {}  # number -> contact id, for the luid map
 
 
@@ -271,11 +272,13 @@ class Handler(BaseHTTPRequestHandler):
                 fast, way = False, "twoway"
         else:
             way = child(meta, "way").getAttribute("type")
+        session = Session(account, device, fast, way)
         if not fast:
+            session.previous = {luid: cid for cid, luid in device.luids.items()}
             device.luids.clear()
             device.known.clear()
         session_id = uuid.uuid4().hex
-        self.state.sessions[session_id] = Session(account, device, fast, way)
+        self.state.sessions[session_id] = session
         url = "ws/rest/device/%s/sync/%s" % (device.id, session_id)
         self.xml('<sync><meta><id xmlns:xlink="http://www.w3.org/1999/xlink" xlink:href="%s"/>%s</meta></sync>'
                  % (url, "" if fast else "<slow/>"))
@@ -303,7 +306,13 @@ class Handler(BaseHTTPRequestHandler):
             contact = child(pim, "contact") if pim is not None else None
             xml = contact.toxml() if contact is not None else None
             if kind == "created" and xml:
-                cid = account.add_contact(xml)
+                # A slow sync sends every contact as created: one under a luid the device had for
+                # a live contact is that contact, its content replaced.
+                cid = session.previous.get(luid)
+                if cid is None or account.contacts[cid]["deleted"]:
+                    cid = account.add_contact(xml)
+                else:
+                    account.contacts[cid].update(xml=xml, version=next(account.version))
                 session.sent.add(cid)
             else:
                 cid = next((k for k, v in device.luids.items() if v == luid), None)

@@ -27,6 +27,12 @@ namespace RalleRio.Tests
                 Assert.Equal("1 contact created\r\nContacts: 3\r\n", a.Sync());
                 Assert.Equal(1, a.Dialogs.DirectionAsked);
                 Assert.Equal(b.Names(), a.Names());
+
+                // A slow sync of a known device (dir.xml lost) sends its contacts as created under
+                // the luids the server holds for them: no duplicates, updates for the others.
+                File.Delete(Path.Combine(a.Config.FileUtils.ConfigFolder, "dir.xml"));
+                Assert.Equal("Contacts: 3\r\n", a.Sync());
+                Assert.Equal("3 contacts updated\r\nContacts: 3\r\n", b.Sync());
             }
         }
 
