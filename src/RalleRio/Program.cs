@@ -190,12 +190,22 @@ namespace RalleRio
 			for(int i = 0; i < 9; i++) {
 				images[i] = new Icon(typeof(Program), "Images.ico" + (i + 1) + ".ico");
 			}
-			// Nine frames at 200 ms each make one 1.8 s cycle.
-			for(int i = 0; Syncing > 0; i = (i + 1) % 9) {
-				NotifyIcon.Icon = images[i];
-				Thread.Sleep(200);
+			// Nine frames at 200 ms each make one 1.8 s cycle. The icon is set on the UI thread,
+			// which paints it, through the hidden window; after Exit that window is gone, and the
+			// animation ends with its frames left to the ending process.
+			try {
+				for(int i = 0; Syncing > 0; i = (i + 1) % 9) {
+					Icon frame = images[i];
+					HiddenWindow.BeginInvoke((MethodInvoker)delegate { NotifyIcon.Icon = frame; });
+					Thread.Sleep(200);
+				}
+				// Invoke waits for this last set, which follows the frames' sets, so that no frame is
+				// in use when they are disposed.
+				HiddenWindow.Invoke((MethodInvoker)delegate { NotifyIcon.Icon = MainIconSmall; });
 			}
-			NotifyIcon.Icon = MainIconSmall;
+			catch(InvalidOperationException) {
+				return;
+			}
 			for(int i = 0; i < 9; i++) {
 				images[i].Dispose();
 			}
