@@ -30,7 +30,7 @@ namespace RalleRio.Tests
 
                 // A slow sync of a known device (dir.xml lost) sends its contacts as created under
                 // the luids the server holds for them: no duplicates, updates for the others.
-                File.Delete(Path.Combine(a.Config.FileUtils.ConfigFolder, "dir.xml"));
+                File.Delete(new FileItemList(a.Config.FileUtils).DbFile);
                 Assert.Equal("Contacts: 3\r\n", a.Sync());
                 Assert.Equal("3 contacts updated\r\nContacts: 3\r\n", b.Sync());
             }
