@@ -314,7 +314,7 @@ namespace RalleRio
                     if (String.IsNullOrEmpty(item.Luid))
                     {
                         item.Luid = fileitem.Luid;
-                        vCard.Save(item, vCardVersion);
+                        fileitem.Save(vCardVersion);
                     }
                 }
                 list.Add(new ModificationCreated(item));
@@ -651,12 +651,13 @@ namespace RalleRio
                     var name2 = name;
                     var i = 1;
                     // Names are compared in lower case; on a clash a number is appended, counting
-                    // up from 1 until free.
+                    // up from 1 until free. The chosen name is taken for the files after it.
                     while (dict.ContainsKey(name2.ToLower()))
                     {
                         name2 = ContactItem.AppendNumber(name, i);
                         ++i;
                     }
+                    dict.Add(name2.ToLower(), true);
                     item.Item.FileName = name2;
                     item.Save(vCardVersion);
 

@@ -66,7 +66,7 @@ namespace RalleRio.Tests
                 "N:O\\;Brien;Pat;;;\r\n" +
                 "FN:Pat O;\r\n\tBrien\r\n" +
                 "ORG:Acme\\, Inc.;Sales\r\n" +
-                "NOTE:one\\ntwo\\\\three\\, four\r\n" +
+                "NOTE:one\\ntwo\\\\th\r\n ree\\, four\r\n" +
                 "TEL;TYPE=CELL,PREF:+1 555\r\n" +
                 "EMAIL;TYPE=INTERNET;TYPE=WORK:pat@example.org\r\n" +
                 "ADR;TYPE=HOME:;;Main St 1;Town;;1000;Land\r\n" +
@@ -95,7 +95,7 @@ namespace RalleRio.Tests
         public void RoundTripKeepsEveryFieldIn21And30()
         {
             var text = "BEGIN:VCARD\r\nVERSION:3.0\r\nN:Novak;Janez;Peter;Dr.;ml.\r\nFN:Janez Novak\r\n" +
-                "NICKNAME:Jani\r\nTITLE:Boss\r\nORG:Acme;Dev\r\nBDAY:1980-05-04\r\n" +
+                "NICKNAME:Jani\r\nTITLE:Boss\r\nORG:Acme;Dev;QA\r\nBDAY:1980-05-04\r\n" +
                 "TEL;TYPE=WORK:+386 1 222\r\nEMAIL;TYPE=INTERNET:j@example.org\r\n" +
                 "ADR;TYPE=WORK:;;Main 1;Town;Reg;1000;Land\r\nLABEL;TYPE=WORK:Main 1\\nTown\r\n" +
                 "URL:http://example.org/\r\nNOTE:Žiga čaka\\nna vlak\r\nUID:u-1\r\nX-EXTRA;X-P=1:keep me\r\nEND:VCARD\r\n";
@@ -108,6 +108,7 @@ namespace RalleRio.Tests
                 Assert.Equal(new[] { original.Name.Family, original.Name.Given, original.Name.Other, original.Name.Prefix, original.Name.Suffix, original.Name.Nickname, original.Name.Title },
                              new[] { back.Name.Family, back.Name.Given, back.Name.Other, back.Name.Prefix, back.Name.Suffix, back.Name.Nickname, back.Name.Title });
                 Assert.Equal(original.Org.Name, back.Org.Name);
+                Assert.Equal(new[] { "Dev", "QA" }, back.Org.Units);
                 Assert.Equal(original.Birthday, back.Birthday);
                 Assert.Equal(original.Phones[0].Text, back.Phones[0].Text);
                 Assert.Equal(original.EMails[0].Text, back.EMails[0].Text);

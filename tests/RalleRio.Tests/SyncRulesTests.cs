@@ -139,15 +139,32 @@ namespace RalleRio.Tests
         }
 
         [Fact]
+        public void SlowSyncWritesAMissingIdInTheFilesOwnFormat()
+        {
+            File.WriteAllText(Path.Combine(folder, "w.contact"), "<?xml version=\"1.0\" encoding=\"UTF-8\"?><c:contact xmlns:c=\"http://schemas.microsoft.com/Contact\">" +
+                "<c:NameCollection><c:Name><c:FormattedName>W</c:FormattedName></c:Name></c:NameCollection></c:contact>");
+            var list = new FileItemList(files) { UserName = "u" };
+            list.FileList.AddRange(files.GetContacts(folder));
+            list.FileList[0].Luid = "l-w";
+            list.Save();
+            Call("PrepareSync");
+            Call("PrepareSlowSync", new ModificationList());
+            var back = new FileItem { FileName = "w.contact", FilePath = folder }.Load(files);
+            Assert.Equal(new[] { "l-w", "W" }, new[] { back.Luid, back.FormattedName });
+        }
+
+        [Fact]
         public void ConvertAllRenamesAroundClashes()
         {
             Write("a.vcf", "A", "l-a");
             Write("A.contact", "Other", "l-o");
+            Write("a (1).vcf", "B", "l-b");
             sync.FileFormat = ContactsFileFormat.WinContact;
-            var items = files.GetContacts(folder).ToList();
+            var items = files.GetContacts(folder).OrderBy(f => f.FileName, StringComparer.Ordinal).ToList();
             Call("ConvertAll", items);
-            Assert.Equal(new[] { "A.contact", "a (1).contact" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
-            Assert.Equal("A", new FileItem { FileName = "a (1).contact", FilePath = folder }.Load(files).FormattedName);
+            Assert.Equal(new[] { "A.contact", "a (1).contact", "a (2).contact" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal("B", new FileItem { FileName = "a (1).contact", FilePath = folder }.Load(files).FormattedName);
+            Assert.Equal("A", new FileItem { FileName = "a (2).contact", FilePath = folder }.Load(files).FormattedName);
         }
 
         [Fact]

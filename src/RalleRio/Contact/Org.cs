@@ -38,8 +38,8 @@ namespace RalleRio.Contact
         public string vCardValue(vCard vcard)
         {
             var s = vCard.EscapeValue(Name);
-            if (Units.Count > 0)
-                s += ";" + vCard.EscapeValue(String.Join(",", Units.ToArray()));
+            foreach (var unit in Units)
+                s += ";" + vCard.EscapeValue(unit);
             return s;
         }
 
@@ -48,11 +48,11 @@ namespace RalleRio.Contact
             var items = vcard.SplitValue(value);
             if (items.Count >= 1)
                 Name = items[0];
-            // Only the second split item is taken as a unit, and an identical unit is not added
-            // twice when a value is read again.
-            if (items.Count >= 2)
-                if (!Units.Contains(items[1]))
-                    Units.Add(items[1]);
+            // Every split item after the name is a unit, and an identical unit is not added twice
+            // when a value is read again.
+            for (int i = 1; i < items.Count; i++)
+                if (!Units.Contains(items[i]))
+                    Units.Add(items[i]);
         }
 
         #endregion

@@ -701,9 +701,10 @@ namespace RalleRio.Contact
                             {
                                 sb.Length -= 1;
                             }
-                            if (curEncoding != TransferEncoding.QuotedPrintable && nextLine[0] == '\t')
+                            if (curEncoding != TransferEncoding.QuotedPrintable && (nextLine[0] == '\t' || Version >= 3))
                             {
                                 // RFC 2047: MIME (2,3) folding (close quotes + space + new line) - only one whitespace!
+                                // A 3.0 fold drops its one space or tab; a 2.1 fold keeps a space.
                                 sb.Append(nextLine, 1, nextLine.Length - 1);
                             }
                             else
