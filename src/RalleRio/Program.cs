@@ -240,7 +240,7 @@ namespace RalleRio
 				HiddenWindow.Hide();
 			}
 			finally {
-				m.ReleaseMutex();
+				if(createdNew) m.ReleaseMutex();
 				m.Close();
 			}
 			return false;

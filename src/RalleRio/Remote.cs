@@ -316,16 +316,19 @@ namespace RalleRio
 
             try
             {
-                ManagementObjectSearcher searcher =
-                    new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
-                foreach (ManagementObject info in searcher.Get())
+                using (ManagementObjectSearcher searcher =
+                    new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
+                using (ManagementObjectCollection infos = searcher.Get())
                 {
-                    object os = info.GetPropertyValue("Caption");
-                    if (os != null)
+                    foreach (ManagementObject info in infos)
                     {
-                        // Trademark marks and the vendor prefix are stripped so only the product
-                        // name is sent.
-                        return os.ToString().Replace("™", "").Replace("®", "").Replace("(R)", "").Replace("Microsoft ", "").Trim();
+                        object os = info.GetPropertyValue("Caption");
+                        if (os != null)
+                        {
+                            // Trademark marks and the vendor prefix are stripped so only the product
+                            // name is sent.
+                            return os.ToString().Replace("™", "").Replace("®", "").Replace("(R)", "").Replace("Microsoft ", "").Trim();
+                        }
                     }
                 }
             }

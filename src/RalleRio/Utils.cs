@@ -129,7 +129,7 @@ namespace RalleRio
 
 		/// <summary>
 		/// Odrezi minorno verzijo (3 del),
-		/// 1.0.0 -> 1.0
+		/// 1.2.3.4 -> 1.2.3, 1.0.0.0 -> 1
 		/// </summary>
 		public static string TrimMinorVersion(string ver) {
 			int cnt = 0;

@@ -290,8 +290,9 @@ namespace RalleRio.Contact.Windows {
         }
 
         /// <summary>
-        /// Each label overwrites Type, so the last label's mapping is kept. An empty list leaves
-        /// Type unchanged.
+        /// Each label goes through the Type setter, so the first mapped label becomes Type,
+        /// "Preferred" sets Preferred and later ones go to MoreTypes. An empty list leaves Type
+        /// unchanged.
         /// </summary>
         public void GetLabel(TypePref obj) {
             foreach (var l in labels) { obj.Type = ContactTovCard(l); }

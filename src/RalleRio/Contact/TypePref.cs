@@ -31,9 +31,8 @@ namespace RalleRio.Contact
 		{
 			get { return type; }
 			set {
-				// Only the exact uppercase "PREF" is caught here. Other casings reach the base
-				// setter, which uppercases them and stores them as a type.
-				if (value == "PREF") Preferred = true;
+				// "PREF" in any casing is the preference marker, not a type.
+				if (String.Equals(value, "PREF", StringComparison.OrdinalIgnoreCase)) Preferred = true;
 				else base.Type = value;
 			}
 		}
