@@ -220,9 +220,9 @@ namespace RalleRio
 			try {
 				// If the hidden window of a running instance exists, that instance is signalled
 				// and this one quits.
-				IntPtr handle = FindWindow(null, "RalleRioHiddenWindow");
+				IntPtr handle = FindWindow(null, FormHidden.Title);
 				if(handle != IntPtr.Zero) {
-					PostMessage(handle, 33847, FormHidden.MessageWparam, IntPtr.Zero);
+					PostMessage(handle, FormHidden.Message, FormHidden.MessageWparam, IntPtr.Zero);
 					return true;
 				}
 				// This catches a running instance whose hidden window does not exist yet.
