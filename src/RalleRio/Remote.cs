@@ -268,7 +268,7 @@ namespace RalleRio
             }
         }
 
-        protected void Login1()
+        protected void FullLogin()
         {
             XmlDocument xml = Request("ws/rest/users/login", "POST", REST_HEADER +
             DeviceInfo() +
@@ -291,7 +291,7 @@ namespace RalleRio
         {
             if (String.IsNullOrEmpty(UserData.RestUsername) || string.IsNullOrEmpty(UserData.RestDeviceId) || string.IsNullOrEmpty(UserData.UserId))
             {
-                Login1();
+                FullLogin();
             }
             else
             {
@@ -465,7 +465,7 @@ namespace RalleRio
                         this.SyncDirection = previousDirection;
                         if (LoginSkipped)
                         {
-                            Login1();
+                            FullLogin();
                             continue;
                         }
                         if (!deviceChecked)

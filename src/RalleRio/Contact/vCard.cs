@@ -404,7 +404,7 @@ namespace RalleRio.Contact
         /// Writes BEGIN, VERSION, the attributed properties, then metadata that has a vCard name,
         /// then unknown items, then END. Metadata with a null VCardName is left out of the file.
         /// </summary>
-        protected void Save1(ContactItem contact)
+        protected void WriteFile(ContactItem contact)
         {
             using (Stream stream = contact.FileUtils.OpenWrite(contact.FileFullName))
             using (TextWriter tw = outStream = new StreamWriter(stream, StreamEncoding))
@@ -447,7 +447,7 @@ namespace RalleRio.Contact
         {
             // A fresh instance per call, so no stream or Version carries over between saves.
             vCard vc = new vCard() { StreamEncoding = Utils.DefaultEncoding(), Version = version };
-            vc.Save1(contact);
+            vc.WriteFile(contact);
         }
 
         #endregion
@@ -460,7 +460,7 @@ namespace RalleRio.Contact
         /// written, then FileSplitException is thrown, and the caller's object holds the first
         /// card. Example: a file with three cards leaves three new files and no original.
         /// </summary>
-        public void Load1(ContactItem contact)
+        public void ReadFile(ContactItem contact)
         {
             beginVcardParsed = false;
 
@@ -481,7 +481,7 @@ namespace RalleRio.Contact
                     if (cardCount > 0 && (has || cardCount > 1))
                     {
                         contact.CreateNewFileName(files);
-                        Save1(contact);
+                        WriteFile(contact);
                         // Later cards keep the same FilePath and FileUtils.
                         contact = new ContactItem() { FilePath = contact.FilePath, FileUtils = contact.FileUtils };
                     }
@@ -502,7 +502,7 @@ namespace RalleRio.Contact
                         if (!item.Known)
                         {
                             // Short, parameterless, non-binary leftovers go to Metadata. The rest
-                            // are kept verbatim and written back by Save1 after the known
+                            // are kept verbatim and written back by WriteFile after the known
                             // properties.
                             if (!item.Binary && item.Parameters.Count == 0 && item.Value.Length < 200)
                             {
@@ -527,7 +527,7 @@ namespace RalleRio.Contact
         }
         public static void Load(ContactItem contact)
         {
-            new vCard().Load1(contact);
+            new vCard().ReadFile(contact);
         }
 
         /// <summary>

@@ -151,7 +151,7 @@ public class WinContact {
     /// Fills the given contact from its Windows Contacts file. Only the first ContactID and the
     /// first Name are used, and any others are ignored.
     /// </summary>
-    public void Load1(ContactItem contact) {
+    public void ReadFile(ContactItem contact) {
         using (System.IO.Stream s = contact.FileUtils.OpenRead(contact.FileFullName)) {
             ObjectXmlSerializer.Load(contact.FileUtils, s, this, "contact");
         }
@@ -298,12 +298,12 @@ public class WinContact {
     /// Uses a new instance each time, so no lists are left over from an earlier contact.
     /// </summary>
     public static void Load(ContactItem contact) {
-        new WinContact().Load1(contact);
+        new WinContact().ReadFile(contact);
     }
 #endregion
 
 #region Save
-    public void Save1(ContactItem contact) {
+    public void WriteFile(ContactItem contact) {
         // The Luid serves as both the element id and the value. Load reads it back from the value.
         this.IDs.Add(new ContactID { Value = contact.Luid, ElementID = contact.Luid });
         this.Names.Add(new Name {
@@ -472,11 +472,11 @@ public class WinContact {
     }
 
     /// <summary>
-    /// Uses a new instance each time, because Save1 appends to the lists and a reused instance
+    /// Uses a new instance each time, because WriteFile appends to the lists and a reused instance
     /// would write earlier entries again.
     /// </summary>
     public static void Save(ContactItem contact) {
-        new WinContact().Save1(contact);
+        new WinContact().WriteFile(contact);
     }
 #endregion
 }
