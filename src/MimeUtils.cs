@@ -75,7 +75,7 @@ public class MimeUtils
                 lineLength = 0;
             }
             const string digits = "0123456789ABCDEF";
-            if ((b <= 0x20 && (b != (byte) 0x20 || i == lastIndex)) // no spaces at end of line
+            if ((b <= 0x20 && (b != 0x20 || i == lastIndex)) // no spaces at end of line
                 || b >= 0x7F || b == 0x3D) // 0x3D = '='
             {
                 str.Append('=');

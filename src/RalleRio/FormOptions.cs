@@ -338,7 +338,7 @@ namespace RalleRio
             this.MaximizeBox = false;
             this.Name = "FormOptions";
             this.FormClosed += new FormClosedEventHandler(this.FormOptions_FormClosed);
-            this.Load += new EventHandler(this.Form1_Load);
+            this.Load += new EventHandler(this.FormOptions_Load);
             this.pnlProxy.ResumeLayout(false);
             this.pnlProxy.PerformLayout();
             this.pnlFormat.ResumeLayout(false);
@@ -347,7 +347,7 @@ namespace RalleRio
             this.PerformLayout();
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void FormOptions_Load(object sender, EventArgs e)
         {
             Config c = Program.Config;
 

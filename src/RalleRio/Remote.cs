@@ -110,7 +110,7 @@ namespace RalleRio
                 HttpWebRequest webRequest = WebRequest.Create(url) as HttpWebRequest;
                 webRequest.Method = method;
                 // Zero keeps the HttpWebRequest default timeout.
-                if (timeout > TimeSpan.Zero.Ticks)
+                if (timeout > 0)
                 {
                     webRequest.Timeout = timeout;
                 }
@@ -148,9 +148,9 @@ namespace RalleRio
                             reqstream.Write(buf, 0, buf.Length);
                         }
                     }
-                    using (WebResponse response = (HttpWebResponse)webRequest.GetResponse())
+                    using (WebResponse response = webRequest.GetResponse())
                     {
-                        using (Stream respstream = (Stream)response.GetResponseStream())
+                        using (Stream respstream = response.GetResponseStream())
                         {
                             // Proxy credentials are offered for saving only after a request made
                             // with them succeeded.
@@ -605,7 +605,7 @@ namespace RalleRio
                 WebException wex = ex as WebException;
                 if (wex != null && wex.Response != null)
                 {
-                    using (Stream respstream = (Stream)wex.Response.GetResponseStream())
+                    using (Stream respstream = wex.Response.GetResponseStream())
                     {
                         if (wex.Response.ContentType == "application/xml")
                         {

@@ -179,8 +179,8 @@ namespace VelnoZa
 				return;
 			}
 
-			Type proertyType = serializedObj.GetType();
-			foreach (PropAttrInfo attrs in GetPropertyInfos(proertyType))
+			Type objType = serializedObj.GetType();
+			foreach (PropAttrInfo attrs in GetPropertyInfos(objType))
 			{
 				object propValue = attrs.Property.GetValue(serializedObj, null);
 				if (!isNullOrEmpty(propValue))
@@ -208,7 +208,7 @@ namespace VelnoZa
 							else
 							{
 								throw new SerializationException(
-									"Property " + proertyType + "." + attrs.Property.Name +
+									"Property " + objType + "." + attrs.Property.Name +
 									" is collection, but does not have SerializeItemAs or SerializeListAs attribute");
 							}
 							foreach (object subObj in ((ICollection)propValue))
@@ -447,7 +447,7 @@ namespace VelnoZa
 			{
 				if (node.NodeType == XmlNodeType.Element)
 				{
-					if (Utils.XmlNodeName(node) != nodeName && node.LocalName.ToString() != nodeName)
+					if (Utils.XmlNodeName(node) != nodeName && node.LocalName != nodeName)
 						throw new Exception("Element " + nodeName + " expected in collection, but "
 							+ Utils.XmlNodeName(node) + " found");
 					deserializeListItem(list, node, itemType);
@@ -492,7 +492,7 @@ namespace VelnoZa
                     // "given".
                     if (property == null && Utils.XmlNodeName(childNode).Contains(":"))
                     {
-                        property = getPropertyWithName(objType, childNode.LocalName.ToString(), out attr);
+                        property = getPropertyWithName(objType, childNode.LocalName, out attr);
                     }
 
                     if(objectIsNotNull(property, String.Format(
@@ -604,7 +604,7 @@ namespace VelnoZa
 			doc.Load(stream);
 			//Make sure that the top element has the expected name (default or Sync configuration)
 			if (Utils.XmlNodeName(doc.DocumentElement) != rootElement
-				&& doc.DocumentElement.LocalName.ToString() != rootElement)
+				&& doc.DocumentElement.LocalName != rootElement)
 				throw new DeserializationException("Document element is not " + rootElement);
 			deserializeObjectFromNode(obj, doc.DocumentElement);
 		}

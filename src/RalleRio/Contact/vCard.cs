@@ -597,10 +597,10 @@ namespace RalleRio.Contact
                     line = sb.ToString();
                     sb.Length = 0;
                 }
-                int name_end = (separatorPos >= 0 ? separatorPos : line.Length);
+                int nameEnd = (separatorPos >= 0 ? separatorPos : line.Length);
                 // Blank lines are skipped. A non-blank line without a colon becomes an item with
                 // an empty value.
-                if (name_end == 0 && separatorPos < 0)
+                if (nameEnd == 0 && separatorPos < 0)
                 {
                     continue;
                 }
@@ -608,16 +608,16 @@ namespace RalleRio.Contact
                 VCardItem vItem = new VCardItem();
                 // Parameters are sought only before the colon, so semicolons in the value never
                 // start a parameter.
-                int paramPos = line.IndexOf(';', 0, name_end);
+                int paramPos = line.IndexOf(';', 0, nameEnd);
                 if (paramPos < 0)
                 {
-                    vItem.Name = line.Substring(0, name_end).ToUpper();
+                    vItem.Name = line.Substring(0, nameEnd).ToUpper();
                 }
                 else
                 {
                     vItem.Name = line.Substring(0, paramPos).ToUpper();
                     char[] paramDelim = { '=' };
-                    String[] paramList = line.Substring(paramPos + 1, name_end - paramPos - 1)
+                    String[] paramList = line.Substring(paramPos + 1, nameEnd - paramPos - 1)
                         .Split(';');
                     foreach (string par in paramList)
                     {
