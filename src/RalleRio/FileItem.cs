@@ -510,13 +510,13 @@ namespace RalleRio
             ConvertAll(NewItemsList);
 
             Utils.QueryPerformanceCounter(out timeWriteDb);
-            var list2 = new FileItemList(FileUtils)
+            var fileItemList = new FileItemList(FileUtils)
             {
                 UserName = remote.UserData.Username,
                 LastSync = remote.LastSyncTime,
                 FileList = NewItemsList,
             };
-            list2.Save();
+            fileItemList.Save();
 
             Utils.QueryPerformanceCounter(out timeEnd);
         }
@@ -648,17 +648,17 @@ namespace RalleRio
 
                     item.Item.FileFormat = FileFormat;
                     var name = Path.GetFileNameWithoutExtension(item.FileName) + newext;
-                    var name2 = name;
+                    var freeName = name;
                     var i = 1;
                     // Names are compared in lower case; on a clash a number is appended, counting
                     // up from 1 until free. The chosen name is taken for the files after it.
-                    while (dict.ContainsKey(name2.ToLower()))
+                    while (dict.ContainsKey(freeName.ToLower()))
                     {
-                        name2 = ContactItem.AppendNumber(name, i);
+                        freeName = ContactItem.AppendNumber(name, i);
                         ++i;
                     }
-                    dict.Add(name2.ToLower(), true);
-                    item.Item.FileName = name2;
+                    dict.Add(freeName.ToLower(), true);
+                    item.Item.FileName = freeName;
                     item.Save(vCardVersion);
 
                     // The old file is deleted only after the converted copy is saved.

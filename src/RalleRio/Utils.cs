@@ -277,17 +277,17 @@ namespace RalleRio
 			if (String.IsNullOrEmpty(text)) return text;
 			using (SymmetricAlgorithm sa = new RijndaelManaged()) {
 				ICryptoTransform engine = sa.CreateEncryptor(HexStringToByteArray(key), HexStringToByteArray(iv));
-				MemoryStream ms1 = new MemoryStream();
-				using (CryptoStream cs1 = new CryptoStream(ms1, engine, CryptoStreamMode.Write)) {
+				MemoryStream ms = new MemoryStream();
+				using (CryptoStream cs = new CryptoStream(ms, engine, CryptoStreamMode.Write)) {
 					// A 14-character local timestamp is prefixed, so the same text encrypts
 					// differently each time. Key and iv are hex: 32, 48 or 64 hex characters give
 					// a 16, 24 or 32 byte key, and the iv needs 32 characters.
 					byte[] txtByteArray = Encoding.UTF8.GetBytes(DateTime.Now.ToString("HHmmssyyyyMMdd") + text);
-					cs1.Write(txtByteArray, 0, txtByteArray.Length);
+					cs.Write(txtByteArray, 0, txtByteArray.Length);
 				}
 				// The CryptoStream is already disposed at this point, which writes the final
 				// padded block. Only then is the buffer complete.
-				return Convert.ToBase64String(ms1.ToArray());
+				return Convert.ToBase64String(ms.ToArray());
 			}
 		}
 
@@ -299,12 +299,12 @@ namespace RalleRio
 			using (SymmetricAlgorithm sa = new RijndaelManaged()) {
 				ICryptoTransform engine = sa.CreateDecryptor(HexStringToByteArray(key), HexStringToByteArray(iv));
 				// Spaces are read back as '+', since base64 text never contains spaces.
-				MemoryStream ms2 = new MemoryStream(Convert.FromBase64String(data.Replace(" ", "+")));
-				CryptoStream cs2 = new CryptoStream(ms2, engine, CryptoStreamMode.Read);
-				using (StreamReader sr1 = new StreamReader(cs2)) {
+				MemoryStream ms = new MemoryStream(Convert.FromBase64String(data.Replace(" ", "+")));
+				CryptoStream cs = new CryptoStream(ms, engine, CryptoStreamMode.Read);
+				using (StreamReader sr = new StreamReader(cs)) {
 					// This skips the 14-character timestamp added by Encrypt.
-					sr1.Read(new char[14], 0, 14);
-					return sr1.ReadToEnd();
+					sr.Read(new char[14], 0, 14);
+					return sr.ReadToEnd();
 				}
 			}
 		}

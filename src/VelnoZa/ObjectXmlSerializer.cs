@@ -43,7 +43,7 @@ namespace VelnoZa
 			{
 				if (value == null)
 				{
-					throw new ArgumentException("Cannot pass null as ItemXmlReflectSerializer.OutputXmlDocument");
+					throw new ArgumentException("Cannot pass null as ObjectXmlSerializer.OutputXmlDocument");
 				}
 				outputXmlDocument = value;
 			}

@@ -48,15 +48,15 @@ namespace VelnoZa
             ModificationUpdated updated = modification as ModificationUpdated;
             if (updated != null)
             {
-                XmlNode itemNode = modificationNode.AppendChild(outputXmlDocument.CreateElement("pim", "http://restsync.org/ns/pim/pim/1/"));
-                modificationNode.AppendChild(itemNode);
+                XmlNode pimNode = modificationNode.AppendChild(outputXmlDocument.CreateElement("pim", "http://restsync.org/ns/pim/pim/1/"));
+                modificationNode.AppendChild(pimNode);
                 Item item = updated.Item;
                 // The lowercased item type names both the element and its namespace, so type
                 // Contact gives a contact element in a namespace ending in contact/1/.
                 string localName = item.Type.ToString().ToLower();
                 string ns = "http://restsync.org/ns/pim/" + localName + "/1/";
-                XmlNode itemNode2 = itemNode.AppendChild(outputXmlDocument.CreateElement(localName, ns));
-                serializeObjectIntoNode(item, itemNode2, ns);
+                XmlNode itemNode = pimNode.AppendChild(outputXmlDocument.CreateElement(localName, ns));
+                serializeObjectIntoNode(item, itemNode, ns);
             }
 
             modificationNode.Attributes.Append(
