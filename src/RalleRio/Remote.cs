@@ -504,8 +504,7 @@ namespace RalleRio
             // The send time becomes the anchor for the next fast sync.
             LastSyncTime = DateTime.UtcNow;
             StringBuilder xmlData = new StringBuilder(1000);
-            xmlData.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" +
-        		"<restsync xmlns=\"http://restsync.org/ns/restsync/1/\">\n" +
+            xmlData.Append(REST_HEADER +
         		"	<sync number=\"1\">\n" +
         		"		<meta>\n" +
         		"			<final/>\n" +
@@ -562,8 +561,7 @@ namespace RalleRio
         public void SyncLuid(ModificationList list)
         {
             StringBuilder xmlData = new StringBuilder(1000);
-            xmlData.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" +
-                    "<restsync xmlns=\"http://restsync.org/ns/restsync/1/\">\n" +
+            xmlData.Append(REST_HEADER +
                     "	<sync number=\"2\">\n" +
                     "		<meta>\n" +
                     "			<final/>\n" +
